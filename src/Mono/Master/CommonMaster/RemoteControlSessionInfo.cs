@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Proxy.Mono.Master.ServiceInterface;
 using Proxy.Mono.Transport.PrxNetClient;
 using Proxy.Mono.Utility.PrxConfig;
 
