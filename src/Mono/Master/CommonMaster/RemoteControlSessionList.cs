@@ -175,10 +175,11 @@ namespace Proxy.Mono.Master.CommonMaster
             if (parts.Length > 1) {
                 GatewayAddress = parts[0];
             }
-            int hostCaps = -1;
-            // TryParse writes 0 when hostcaps is missing or not a number. With 0 caps,
-            // SupportsInputControl is false and the session is forced to view only.
-            Int32.TryParse(HostCaps, out hostCaps);
+            int hostCaps;
+            // A hostcaps that is missing or not a number keeps -1, every capability, so it does
+            // not force view only.
+            if (!Int32.TryParse(HostCaps, out hostCaps))
+                hostCaps = -1;
 
             var session = CreateOrFind(GatewayType,
                                      GatewayAddress,
@@ -225,7 +226,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
         /// <summary>
         /// Makes the in-memory list match the saved setting. Entries no longer in the setting are
-        /// unhooked and reported as removed, but they stay in the dictionary. New entries are built
+        /// unhooked, removed from the dictionary and reported as removed. New entries are built
         /// from the setting and reported as added.
         /// </summary>
         private void RefreshListFromConfig() {
@@ -309,6 +310,7 @@ namespace Proxy.Mono.Master.CommonMaster
 
                 foreach (RemoteControlSessionInfo item in itemsToRemove) {
                     item.PropertyChange -= RemoteControlSessionInfoPropertyChange;
+                    sessionList.Remove(item.SessionKey);
                 }
                 // Removals are reported before additions. Both events fire on every refresh, even
                 // when the lists are empty.
