@@ -12,7 +12,7 @@ namespace Proxy.Mono.Utility.PrxConfig
     /// </summary>
     public static class Global
     {
-        public static ConfigHandler Handler = new ConfigHandler ( System.IO.Path.Combine ( Environment.GetFolderPath ( Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify ), "Proxy", "Settings.xml" ) ) ;
+        public static ConfigHandler Handler = new ConfigHandler ( Path.Combine ( Environment.GetFolderPath ( Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify ), "Proxy", "Settings.xml" ) ) ;
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ namespace Proxy.Mono.Utility.PrxConfig
                     }
                 }
 
-                Directory.CreateDirectory ( System.IO.Path.GetDirectoryName ( path ) ) ;
+                Directory.CreateDirectory ( Path.GetDirectoryName ( path ) ) ;
                 Root.Save ( path ) ;
             }
         }
