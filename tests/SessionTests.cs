@@ -121,8 +121,10 @@ namespace Proxy.Tests
             manager.StartSession(session);
             WaitUntil(() => session.Status == RemoteControlSessionStatus.Active && gateway.OpenConnections == 1);
             Assert.Contains(session.SessionKey, manager.GetActiveSessions());
+            manager.RemoveRecentSession(session.SessionKey);
             gateway.Stop();
             WaitUntil(() => session.RCSession == null);
+            Assert.Empty(manager.GetActiveSessions());
 
             Boolean wentIdle = false;
             session.StatusChange += (sender, status) => wentIdle |= status == RemoteControlSessionStatus.Idle;

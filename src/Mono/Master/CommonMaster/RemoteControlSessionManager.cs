@@ -187,7 +187,10 @@ namespace Proxy.Mono.Master.CommonMaster
 
         private void RemoteControlSessionListItemsRemoved(object sender, List<RemoteControlSessionInfo> ItemsRemoved) {
             foreach (RemoteControlSessionInfo info in ItemsRemoved) {
-                info.StatusChange -= RemoteControlSessionStatusChanged;
+                // A session that is still active keeps its handler, so it leaves the active list
+                // when it goes idle.
+                if (activeSessions.Find(info.SessionKey) != info)
+                    info.StatusChange -= RemoteControlSessionStatusChanged;
                 NotifyRecentListChanged();
             }
         }
