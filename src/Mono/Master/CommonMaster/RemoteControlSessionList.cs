@@ -62,10 +62,12 @@ namespace Proxy.Mono.Master.CommonMaster
                     NotifyItemsAdded(item);
                 }
                 else {
-                    // An empty token leaves a saved token in place. Any other value replaces it
-                    // and updates HadToken.
+                    // An empty token or password leaves a saved one in place. Any other value
+                    // replaces it, and a token updates HadToken.
                     if (Token != "")
                         item.Token = Token;
+                    if (Password != "")
+                        item.Password = Password;
                 }
 
                 if (item != null) {
@@ -154,11 +156,9 @@ namespace Proxy.Mono.Master.CommonMaster
 
             if (parts.Length > 1) {
                 try {
-                    // Only a FormatException is turned into a URL error. A number too large for
-                    // Int32 throws OverflowException, which is passed through.
                     GatewayPort = Int32.Parse(parts[1]);
                 }
-                catch (FormatException) {
+                catch (Exception e) when (e is FormatException || e is OverflowException) {
                     throw new WebConsoleURLException(strings.Message_InvalidURL_InvalidPort);
                 }
             }
