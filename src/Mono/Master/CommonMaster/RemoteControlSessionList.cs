@@ -62,12 +62,10 @@ namespace Proxy.Mono.Master.CommonMaster
                     NotifyItemsAdded(item);
                 }
                 else {
-                    // An empty token or password leaves a saved one in place. Any other value
-                    // replaces it, and a token updates HadToken.
+                    // An empty token leaves a saved token in place. Any other value replaces it
+                    // and updates HadToken.
                     if (Token != "")
                         item.Token = Token;
-                    if (Password != "")
-                        item.Password = Password;
                 }
 
                 if (item != null) {
