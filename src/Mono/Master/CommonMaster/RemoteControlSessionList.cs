@@ -137,8 +137,7 @@ namespace Proxy.Mono.Master.CommonMaster
             // The protocol may carry a port after '|'. Example: "ssl|8443" gives type "WSS" and
             // port 8443.
             parts = GatewayProtocol.Split('|');
-            GatewayType = parts[0];
-            GatewayType = GatewayType.Trim().ToUpper();
+            GatewayType = parts[0].Trim().ToUpper();
             if (GatewayType == "WS" || GatewayType == "TCP" || GatewayType == "TCP/IP") {
                 GatewayType = "WS";
             }
@@ -283,15 +282,13 @@ namespace Proxy.Mono.Master.CommonMaster
 
                             item.SessionKey = configuredItem["key"];
                             if (configuredItem.ContainsKey("lastConnectTime")) {
-                                String lastConnectString = configuredItem["lastConnectTime"];
                                 // Saved in RFC1123 format ("r") as UTC. DateTime.Parse returns
                                 // that as local time.
-                                item.LastConnectTime = DateTime.Parse(lastConnectString);
+                                item.LastConnectTime = DateTime.Parse(configuredItem["lastConnectTime"]);
                             }
 
                             if (configuredItem.ContainsKey("hostCaps")) {
-                                String hostCaps = configuredItem["hostCaps"];
-                                item.HostCaps = Int32.Parse(hostCaps);
+                                item.HostCaps = Int32.Parse(configuredItem["hostCaps"]);
                             }
 
                             if (configurationKey != null)
