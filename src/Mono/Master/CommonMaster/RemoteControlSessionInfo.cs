@@ -242,9 +242,9 @@ namespace Proxy.Mono.Master.CommonMaster
 
                 // A piece without '%' is skipped, and so is a piece with more than one '%'. Base64
                 // text never contains '%', so a valid pair always splits into exactly two parts.
-                foreach (String k in value.Split(',')) {
-                    if (k.Contains("%")) {
-                        String[] parts = k.Split('%');
+                foreach (String pair in value.Split(',')) {
+                    if (pair.Contains("%")) {
+                        String[] parts = pair.Split('%');
                         if (parts.Length == 2) {
                             if (pimSignonInfo == null)
                                 pimSignonInfo = new Dictionary<String, String>();

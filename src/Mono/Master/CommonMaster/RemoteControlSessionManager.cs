@@ -132,14 +132,14 @@ namespace Proxy.Mono.Master.CommonMaster
 
 
 
-        private void RemoteControlSessionStatusChanged(RemoteControlSessionInfo sender, RemoteControlSessionInfo.RemoteControlSessionStatus e) {
+        private void RemoteControlSessionStatusChanged(RemoteControlSessionInfo sender, RemoteControlSessionInfo.RemoteControlSessionStatus status) {
             // When a session goes idle it leaves the active list, and its view-only flag is reset
             // for the next launch. Its controller is left alone here.
-            if (e == RemoteControlSessionInfo.RemoteControlSessionStatus.Idle) {
+            if (status == RemoteControlSessionInfo.RemoteControlSessionStatus.Idle) {
                 activeSessions.Remove(sender.SessionKey);
                 sender.ViewOnly = false;
             }
-            else if (e == RemoteControlSessionInfo.RemoteControlSessionStatus.Active) {
+            else if (status == RemoteControlSessionInfo.RemoteControlSessionStatus.Active) {
                 activeSessions.AddExisting(sender);
             }
         }
@@ -157,8 +157,8 @@ namespace Proxy.Mono.Master.CommonMaster
 
             Int32 maximumListSize = this.MaxRecentItems;
 
-            foreach (string item in recentSessions.Keys) {
-                var session = recentSessions[item];
+            foreach (string key in recentSessions.Keys) {
+                var session = recentSessions[key];
                 if (session.ItemType == RemoteControlSessionInfo.ItemTypeEnum.Host) {
                     hostCount++;
 
@@ -173,8 +173,8 @@ namespace Proxy.Mono.Master.CommonMaster
                 }
             }
 
-            foreach (var session in sessionsToRemove) {
-                recentSessions.Remove(session);
+            foreach (var sessionKey in sessionsToRemove) {
+                recentSessions.Remove(sessionKey);
             }
         }
         private void RemoteControlSessionListItemsAdded(object sender, List<RemoteControlSessionInfo> ItemsAdded) {
